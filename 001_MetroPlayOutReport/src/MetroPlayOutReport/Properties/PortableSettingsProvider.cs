@@ -1,4 +1,5 @@
 using System.Collections.Specialized;
+using System.ComponentModel;
 using System.Configuration;
 using System.IO;
 using System.Linq;
@@ -56,7 +57,7 @@ namespace MetroPlayOutReport.Properties
 		public override void SetPropertyValues(SettingsContext context, SettingsPropertyValueCollection collection)
 		{
 			new XElement(rootName, collection.Cast<SettingsPropertyValue>()
-					.Select(v => new XElement(v.Name, v.SerializedValue)))
+					.Select(v => new XElement(v.Name, TypeDescriptor.GetConverter(v.Property.PropertyType).ConvertToInvariantString(v.PropertyValue))))
 				.Save(GetAppSettingsFullName(false));
 		}
 	}
