@@ -65,9 +65,9 @@ namespace MetroPlayOutServer.Tests
         [Fact]
         public void ChecksumMismatchLeavesTheMovieNotReadyWithItsErrorCounted()
         {
-            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".mp4");
-            File.WriteAllText(file, "not the announced bytes");
             var movie = movies.Value.GetOrAdd("mismatch");
+            var file = Path.Combine(Settings.Default.DataDir, "source.mp4");
+            File.WriteAllText(file, "not the announced bytes");
             movie.Checksum = Crc("other bytes");
             movie.FileId = "mismatch";
             movie.RemotePath = new Uri(file).AbsoluteUri;
