@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Net;
 using System.Text.RegularExpressions;
@@ -10,24 +11,25 @@ namespace MetroPlayOutServer.Tests
     public class ServerStartTests
     {
         [Fact]
-        public async Task PlaylistFallsBackToTheStoredCopyAndMailsWhenTheAnswerIsNotBlocksOrTheAdServerIsDown()
+        public async Task PlaylistFallsBackToTheStoredCopyAndMailsWhenTheAnswerIsNotBlocksOrTheAdServerIsDownAtRestart()
         {
             using (var host = new ServerHost("fallback"))
             {
-                ServerHost.WaitForFile(host.Confirmations, text => text.Contains("PlaylistLoaded"));
+                ServerHost.WaitForFile(host.Confirmations, text => text.Contains("id=ad1&token=T-0001&status=ok"));
                 File.WriteAllText(Path.Combine(host.AdDir, $"metro1_{host.Date:yyyy-MM-dd}.xml"), "<html/>");
-                await ReloadFromStoredCopy(host);
+                FallsBackToTheStoredCopy(host, () => host.Get($"/ReloadPlaylist/?Platform=metro1&date={host.Date:yyyy-MM-dd}").Wait());
                 host.StopAdServer();
-                await ReloadFromStoredCopy(host);
+                FallsBackToTheStoredCopy(host, host.Restart);
+                Assert.Contains("<state state=\"Ready\" errorLoadCounter=\"0\">ok</state>", (await host.Get("/GetReport/")).Item2);
             }
         }
 
-        private static async Task ReloadFromStoredCopy(ServerHost host)
+        private static void FallsBackToTheStoredCopy(ServerHost host, Action reload)
         {
             int Mails() => Regex.Matches(File.ReadAllText(host.LogFile), "Mail 'MetroPlayOut ERROR' to operator@localhost failed").Count;
             var mails = Mails();
             ServerHost.WaitFor(() => { try { File.Delete(host.Airx(1, host.Date)); return true; } catch (IOException) { return false; } });
-            Assert.Equal(HttpStatusCode.OK, (await host.Get($"/ReloadPlaylist/?Platform=metro1&date={host.Date:yyyy-MM-dd}")).Item1);
+            reload();
             var airx = ServerHost.WaitForFile(host.Airx(1, host.Date), text => text.EndsWith("</playlist>"));
             Assert.Contains("ad1.mp4", airx);
             ServerHost.WaitFor(() => Mails() > mails);
