@@ -3,45 +3,32 @@ using System.Threading;
 
 namespace MetroPlayOutServer.Tools
 {
-    /// <summary>Holds the read side of the lock until disposed.</summary>
-    internal sealed class ReadLock : IDisposable
+    /// <summary>Holds one side of a ReaderWriterLockSlim from construction until disposed.</summary>
+    internal abstract class LockHold : IDisposable
     {
-        private readonly ReaderWriterLockSlim rwLock;
+        private readonly Action exit;
 
-        public ReadLock(ReaderWriterLockSlim rwLock)
+        protected LockHold(Action enter, Action exit)
         {
-            this.rwLock = rwLock;
-            rwLock.EnterReadLock();
+            enter();
+            this.exit = exit;
         }
 
-        public void Dispose() => rwLock.ExitReadLock();
+        public void Dispose() => exit();
     }
 
-    /// <summary>Holds the write side of the lock until disposed.</summary>
-    internal sealed class WriteLock : IDisposable
+    internal sealed class ReadLock : LockHold
     {
-        private readonly ReaderWriterLockSlim rwLock;
-
-        public WriteLock(ReaderWriterLockSlim rwLock)
-        {
-            this.rwLock = rwLock;
-            rwLock.EnterWriteLock();
-        }
-
-        public void Dispose() => rwLock.ExitWriteLock();
+        public ReadLock(ReaderWriterLockSlim rwLock) : base(rwLock.EnterReadLock, rwLock.ExitReadLock) { }
     }
 
-    /// <summary>Holds the upgradeable read side of the lock until disposed.</summary>
-    internal sealed class UpgradeableReadLock : IDisposable
+    internal sealed class WriteLock : LockHold
     {
-        private readonly ReaderWriterLockSlim rwLock;
+        public WriteLock(ReaderWriterLockSlim rwLock) : base(rwLock.EnterWriteLock, rwLock.ExitWriteLock) { }
+    }
 
-        public UpgradeableReadLock(ReaderWriterLockSlim rwLock)
-        {
-            this.rwLock = rwLock;
-            rwLock.EnterUpgradeableReadLock();
-        }
-
-        public void Dispose() => rwLock.ExitUpgradeableReadLock();
+    internal sealed class UpgradeableReadLock : LockHold
+    {
+        public UpgradeableReadLock(ReaderWriterLockSlim rwLock) : base(rwLock.EnterUpgradeableReadLock, rwLock.ExitUpgradeableReadLock) { }
     }
 }
