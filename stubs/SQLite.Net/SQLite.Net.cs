@@ -59,6 +59,7 @@ namespace SQLite.Net
             Columns = type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
                 .Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0 && !p.IsDefined(typeof(IgnoreAttribute)))
                 .ToArray();
+            Names = Columns.Select(c => c.GetCustomAttribute<ColumnAttribute>()?.Name ?? c.Name).ToArray();
             PrimaryKey = Columns.FirstOrDefault(p => p.IsDefined(typeof(PrimaryKeyAttribute)));
         }
 
@@ -66,9 +67,9 @@ namespace SQLite.Net
 
         public string Name { get; }
         public PropertyInfo[] Columns { get; }
+        /// <summary>The column names, in the order of Columns.</summary>
+        public string[] Names { get; }
         public PropertyInfo PrimaryKey { get; }
-
-        public static string ColumnName(PropertyInfo column) => column.GetCustomAttribute<ColumnAttribute>()?.Name ?? column.Name;
 
         public static object ToDb(object value)
         {
@@ -114,7 +115,7 @@ namespace SQLite.Net
         public int CreateTable<T>()
         {
             var table = TableMapping.Get(typeof(T));
-            var columns = table.Columns.Select(c => $"\"{TableMapping.ColumnName(c)}\" " +
+            var columns = table.Columns.Select((c, i) => $"\"{table.Names[i]}\" " +
                 (c.PropertyType == typeof(string) ? "text" : "integer") + (c == table.PrimaryKey ? " primary key" : ""));
             return Execute($"create table if not exists \"{table.Name}\" ({string.Join(", ", columns)})");
         }
@@ -163,8 +164,8 @@ namespace SQLite.Net
                 while (reader.Read())
                 {
                     var row = new T();
-                    foreach (var column in table.Columns)
-                        column.SetValue(row, TableMapping.FromDb(reader[TableMapping.ColumnName(column)], column.PropertyType));
+                    for (var i = 0; i < table.Columns.Length; i++)
+                        table.Columns[i].SetValue(row, TableMapping.FromDb(reader[table.Names[i]], table.Columns[i].PropertyType));
                     rows.Add(row);
                 }
             }
@@ -174,7 +175,7 @@ namespace SQLite.Net
         public int InsertOrReplace(object obj)
         {
             var table = TableMapping.Get(obj.GetType());
-            var names = string.Join(", ", table.Columns.Select(c => $"\"{TableMapping.ColumnName(c)}\""));
+            var names = string.Join(", ", table.Names.Select(name => $"\"{name}\""));
             var values = string.Join(", ", table.Columns.Select((c, i) => "@p" + i));
             return Execute($"insert or replace into \"{table.Name}\" ({names}) values ({values})",
                 table.Columns.Select(c => c.GetValue(obj)).ToArray());
@@ -184,7 +185,7 @@ namespace SQLite.Net
         public int Delete(object obj)
         {
             var table = TableMapping.Get(obj.GetType());
-            return Execute($"delete from \"{table.Name}\" where \"{TableMapping.ColumnName(table.PrimaryKey)}\" = @p0", table.PrimaryKey.GetValue(obj));
+            return Execute($"delete from \"{table.Name}\" where \"{table.Names[Array.IndexOf(table.Columns, table.PrimaryKey)]}\" = @p0", table.PrimaryKey.GetValue(obj));
         }
 
         private SqliteCommand Command(string sql, params object[] args)
