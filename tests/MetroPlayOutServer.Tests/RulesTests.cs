@@ -1,6 +1,7 @@
 using MetroPlayOutServer.ExternalEvents.Model;
 using MetroPlayOutServer.Model;
 using MetroPlayOutServer.Properties;
+using MetroPlayOutServer.Server;
 using System;
 using System.IO;
 using System.Linq;
@@ -87,6 +88,16 @@ namespace MetroPlayOutServer.Tests
             Assert.True(alarm.IsValid());
             alarm.Checksum = Crc("7Evacuate!");
             Assert.False(alarm.IsValid());
+        }
+
+        [Fact]
+        public void StopWaitAfterStopWaitsForTheListenerWithoutThrowing()
+        {
+            Settings.Default.localPort = ServerHost.FreePort();
+            var server = new MetroServer();
+            server.Start();
+            server.Stop();
+            server.StopWait();
         }
 
         [Fact]

@@ -105,12 +105,11 @@ namespace MetroPlayOutServer.Model
         public async Task<string> RequestGetAsync(string host)
         {
             Uri uri = new Uri($"{host.TrimEnd('/')}/{ToString()}");
-            // Unlike RequestGet, this path does not log, does not check the status code, and
-            // returns the body of error responses as well.
-            var client = new HttpClient();
-            var result = await client.GetAsync(uri);
-
-            return await result.Content.ReadAsStringAsync();
+            // Unlike RequestGet, this path does not log; an error status throws
+            // HttpRequestException.
+            using (var client = new HttpClient())
+            using (var result = await client.GetAsync(uri))
+                return await result.EnsureSuccessStatusCode().Content.ReadAsStringAsync();
         }
 
         public static string GetHost()
@@ -183,10 +182,10 @@ namespace MetroPlayOutServer.Model
         public override string ToString()
         {
             // DateTime values keep only the day, e.g. 2024-03-05 14:30 becomes "date=2024-03-05",
-            // and other values use their own ToString. Names and values are not URL-encoded, so a
-            // value holding '&', '=' or a space changes the query.
+            // and other values use their own ToString. Values are URL-encoded, so a value holding
+            // '&', '=' or a space stays one value.
             string value = this.Value is DateTime ? ((DateTime)this.Value).ToString("yyyy-MM-dd") : this.Value.ToString();
-            return $"{this.Name}={value}";
+            return $"{this.Name}={Uri.EscapeDataString(value)}";
         }
     }
 

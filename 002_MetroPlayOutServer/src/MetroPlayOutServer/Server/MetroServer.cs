@@ -372,12 +372,13 @@ namespace MetroPlayOutServer.Server
             Properties.Logger.Info($"Running HTTP server on: {Port}");
             cancelTasks();
             cts = new CancellationTokenSource();
+            var token = cts.Token;
             // The listener runs on a thread-pool task kept in ts so StopWait can wait for it.
             ts = Task.Run(() =>
             {
                 try
                 {
-                    HttpServer.ListenAsync(Port, cts.Token, Route.OnHttpRequestAsync).Wait();
+                    HttpServer.ListenAsync(Port, token, Route.OnHttpRequestAsync).Wait();
                 }
                 catch (Exception ex)
                 {
@@ -400,10 +401,11 @@ namespace MetroPlayOutServer.Server
         /// </summary>
         public void StopWait()
         { 
-            // Stop sets cts to null but leaves ts set, so calling StopWait after Stop passes null
-            // to WaitFor, which throws ArgumentNullException. StartAsync never sets ts, so
-            // StopWait waits for nothing in that case.
-            if (ts != null) 
+            // After Stop, cts is already cancelled and cleared, so only the listener task is
+            // waited for. StartAsync never sets ts, so StopWait waits for nothing in that case.
+            if (ts != null && cts == null)
+                waitTasks(ts);
+            else if (ts != null) 
                 WaitFor(cts, ts);
             ts = null;
             cts = null;

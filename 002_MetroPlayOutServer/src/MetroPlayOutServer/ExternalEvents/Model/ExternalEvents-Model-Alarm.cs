@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -63,7 +64,7 @@ namespace MetroPlayOutServer.ExternalEvents.Model
             s.Append($"\"{MessageIdStr}\":{MessageId}");
             if (Duration != TimeSpan.Zero)
             {
-                s.Append($", \"{DurationStr}\":{Duration.TotalSeconds}");
+                s.Append($", \"{DurationStr}\":{Duration.TotalSeconds.ToString(CultureInfo.InvariantCulture)}");
                 s.Append($", \"{nameof(StartTime)}\":\"{StartTime}\"");
             }
             if (!string.IsNullOrWhiteSpace(Checksum))
