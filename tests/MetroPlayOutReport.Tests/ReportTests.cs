@@ -3,8 +3,10 @@ using MetroPlayOutReport.Properties;
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Xunit;
@@ -34,19 +36,24 @@ namespace MetroPlayOutReport.Tests
 		}
 
 		[Fact]
-		public void MainPrintsEveryAdFileOfAHostAndOneLineForAHostThatIsDown()
+		public async Task MainPrintsEveryAdFileOfAHostAndOneLineForAHostThatIsDown()
 		{
 			Settings.Default.DataDir = Path.Combine(Path.GetTempPath(), "MetroPlayOutReport.Tests");
 			var port = FreePort();
 			var listener = new HttpListener();
 			listener.Prefixes.Add($"http://127.0.0.1:{port}/");
 			listener.Start();
-			Task.Run(() =>
+			_ = Task.Run(() =>
 			{
-				var context = listener.GetContext();
-				var body = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath == "/GetReport/" ? report : "<error/>");
-				context.Response.OutputStream.Write(body, 0, body.Length);
-				context.Response.Close();
+				for (var n = 0; ; n++)
+				{
+					var context = listener.GetContext();
+					// The first request gets the report, the later ones an error page.
+					context.Response.StatusCode = n == 0 ? 200 : 404;
+					var body = Encoding.UTF8.GetBytes(n == 0 ? report : "<error/>");
+					context.Response.OutputStream.Write(body, 0, body.Length);
+					context.Response.Close();
+				}
 			});
 			var output = new StringWriter();
 			var stdout = Console.Out;
@@ -54,6 +61,7 @@ namespace MetroPlayOutReport.Tests
 			try
 			{
 				typeof(MetroReport).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "#test", $"http://127.0.0.1:{port}", $"http://127.0.0.1:{FreePort()}" } });
+				await Assert.ThrowsAsync<HttpRequestException>(() => new MetroReport("http://127.0.0.1", port).GetReportXmlAsync(CancellationToken.None));
 			}
 			finally
 			{

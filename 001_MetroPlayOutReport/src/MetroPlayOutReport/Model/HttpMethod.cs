@@ -37,7 +37,7 @@ namespace MetroPlayOutReport.Model
 			if (Params != null && Params.Count > 0)
 			{
 				sb.Append(Method + "?");
-				// Values are not URL-encoded; each HttpParam is written as name=value.
+				// Each HttpParam is written as name=value, the value URL-encoded.
 				sb.Append(string.Join("&", Params));
 			}
 			else
@@ -83,21 +83,20 @@ namespace MetroPlayOutReport.Model
 		{
 			Uri requestUri = new Uri($"{host.TrimEnd('/')}/{ToString()}");
 
-			// A new HttpClient is created per call and never disposed.
-			var httpClient = new HttpClient();
-			HttpResponseMessage res = await httpClient.GetAsync(requestUri);
-			// The response status is not checked, so an error body is returned as if it were
-			// content.
-			return await res.Content.ReadAsStringAsync();
+			// A new HttpClient is created per call and disposed with its response; an error
+			// status throws HttpRequestException.
+			using (var httpClient = new HttpClient())
+			using (HttpResponseMessage res = await httpClient.GetAsync(requestUri))
+				return await res.EnsureSuccessStatusCode().Content.ReadAsStringAsync();
 		}
 
 		public async Task<string> RequestGetAsync(string host, CancellationToken cancelation)
 		{
 			Uri requestUri = new Uri($"{host.TrimEnd('/')}/{ToString()}");
 
-			var httpClient = new HttpClient();
-			HttpResponseMessage res = await httpClient.GetAsync(requestUri, cancelation);
-			return await res.Content.ReadAsStringAsync();
+			using (var httpClient = new HttpClient())
+			using (HttpResponseMessage res = await httpClient.GetAsync(requestUri, cancelation))
+				return await res.EnsureSuccessStatusCode().Content.ReadAsStringAsync();
 		}
 
 		public static string GetHost()
@@ -159,7 +158,7 @@ namespace MetroPlayOutReport.Model
 		{
 			// Dates are sent as yyyy-MM-dd, so the time part is dropped.
 			string val = (Value is DateTime) ? ((DateTime)Value).ToString("yyyy-MM-dd") : Value.ToString();
-			return $"{Name}={val}";
+			return $"{Name}={Uri.EscapeDataString(val)}";
 		}
 	}
 

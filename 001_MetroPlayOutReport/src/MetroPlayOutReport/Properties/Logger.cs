@@ -59,13 +59,15 @@ namespace MetroPlayOutReport.Properties
 		private readonly ILog log4NetReal = LogManager.GetLogger(typeof(Logger));
 
 		private static Logger thisLogger;
+		private static readonly object thisLoggerLock = new object();
 		/// <summary>
-		/// Lazy and not locked, so the first call from two threads at once could add two appenders.
+		/// Lazy and locked, so the first call from two threads at once adds one appender.
 		/// </summary>
 		public static Logger Current
 		{
 			get
 			{
+				lock (thisLoggerLock)
 				if (thisLogger == null)
 				{
 					thisLogger = new Logger();
