@@ -12,6 +12,7 @@ namespace MetroPlayOutServer.Properties
         const string logsSubdir = "Logs";
         readonly ILog log4NetReal = LogManager.GetLogger(typeof(Logger));
         static Logger thisLogger;
+        static readonly object thisLoggerLock = new object();
 
         static string FileName
         {
@@ -61,12 +62,14 @@ namespace MetroPlayOutServer.Properties
         }
 
         /// <summary>
-        /// First access builds the logger, so any static log call sets up both appenders.
+        /// First access builds the logger, so any static log call sets up both appenders. It is
+        /// locked, so two threads logging first at once get the same logger.
         /// </summary>
         public static Logger Current
         {
             get
             {
+                lock (thisLoggerLock)
                 if (thisLogger == null)
                 {
                     thisLogger = new Logger();
