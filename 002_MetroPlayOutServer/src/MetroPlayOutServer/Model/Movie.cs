@@ -49,8 +49,8 @@ namespace MetroPlayOutServer.Model
 				}
 				// The extension comes from RemotePath, or ".avi" when it is null; an empty
 				// extension results if RemotePath has none.
-				string etx = Path.GetExtension(RemotePath ?? ".avi");
-				path = Path.Combine(path, Id + etx);
+				string ext = Path.GetExtension(RemotePath ?? ".avi");
+				path = Path.Combine(path, Id + ext);
 				return path;
 			}
 		}

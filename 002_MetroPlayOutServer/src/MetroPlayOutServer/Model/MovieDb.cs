@@ -172,16 +172,16 @@ namespace MetroPlayOutServer.Model
             using (new UpgradeableReadLock(DbLock))
                 DB.RunInTransaction(() =>
                 {
-                    var oldAlarms = DB.Table<Live>().Where(a => date > a.UtcStartTime + a.Duration).ToArray();
-                    if (oldAlarms.Length == 0)
+                    var oldLives = DB.Table<Live>().Where(a => date > a.UtcStartTime + a.Duration).ToArray();
+                    if (oldLives.Length == 0)
                         return;
                     using (new WriteLock(DbLock))
                     {
                         Logger.Info("Remove old alarms:");
-                        foreach (var alarm in oldAlarms)
+                        foreach (var live in oldLives)
                         {
-                            Logger.Info(alarm.ToString());
-                            DB.Delete(alarm);
+                            Logger.Info(live.ToString());
+                            DB.Delete(live);
                         }
                     }
                 });

@@ -178,28 +178,28 @@ namespace MetroPlayOutServer.Tools
 
             // Both event windows are clamped to the playlist range; the writing cursor starts at
             // the later of the two clamped starts.
-            var s = Max(playlistStartDateTime, alarm.StartTime);
-            var e = Min(alarm.EndTime, playlistStopDateTime);
-            var l = Max(playlistStartDateTime, live.StartTime);
-            var m = Min(live.EndTime, playlistStopDateTime);
+            var alarmStart = Max(playlistStartDateTime, alarm.StartTime);
+            var alarmEnd = Min(alarm.EndTime, playlistStopDateTime);
+            var liveStart = Max(playlistStartDateTime, live.StartTime);
+            var liveEnd = Min(live.EndTime, playlistStopDateTime);
 
-            var p = Max(s, l);
+            var cursor = Max(alarmStart, liveStart);
 
             // The live span is written only if the cursor is still before its end once the alarm
             // is done, so a live event inside the alarm window is skipped or shortened.
-            if (alarm.IsValid() && e >= playlistStartDateTime && p < e)
+            if (alarm.IsValid() && alarmEnd >= playlistStartDateTime && cursor < alarmEnd)
             {
-                p = xmlWr.WriteAlarmStart(alarm, p);
-                p = xmlWr.WriteAlarmStop(alarm, p, e);
+                cursor = xmlWr.WriteAlarmStart(alarm, cursor);
+                cursor = xmlWr.WriteAlarmStop(alarm, cursor, alarmEnd);
             }
 
-            if (live.IsValid() && p < m)
+            if (live.IsValid() && cursor < liveEnd)
             {
-                p = xmlWr.WriteLiveStart(live, p);
-                p = xmlWr.WriteLiveStop(live, p, m);
+                cursor = xmlWr.WriteLiveStart(live, cursor);
+                cursor = xmlWr.WriteLiveStop(live, cursor, liveEnd);
             }
 
-            return p;
+            return cursor;
         }
 
         /// <summary>
