@@ -113,12 +113,11 @@ namespace MetroPlayOutReport.Model
 		{
 			try
 			{
-				var res = metroList.Trim(" ,".ToArray())
+				return metroList.Trim(" ,".ToArray())
 							.Split(',')
 							.Select(m => int.Parse(m))
 							.Distinct()
 							.ToArray();
-				return res;
 			}
 			catch 
 			{

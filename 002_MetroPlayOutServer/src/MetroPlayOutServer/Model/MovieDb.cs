@@ -80,7 +80,7 @@ namespace MetroPlayOutServer.Model
 
         public Movie QueryMovie(string Id)
         {
-            using (var _ = new ReadLock(DbLock)) return DB.Table<Movie>().Where(m => m.Id == Id).FirstOrDefault();
+            using (new ReadLock(DbLock)) return DB.Table<Movie>().Where(m => m.Id == Id).FirstOrDefault();
         }
 
         public IEnumerable<Movie> QueryAllMovies()

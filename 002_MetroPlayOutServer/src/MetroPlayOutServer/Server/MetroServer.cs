@@ -46,7 +46,7 @@ namespace MetroPlayOutServer.Server
             {
                 // Error statuses already set by a handler are kept. Only a success status is
                 // turned into 400, so any exception from a route yields an error status.
-                if ((int)rp.StatusCode >= 200 && (int)rp.StatusCode <= 299) rp.StatusCode = 400;
+                if (rp.StatusCode >= 200 && rp.StatusCode <= 299) rp.StatusCode = (int)HttpStatusCode.BadRequest;
                 rp.ContentEncoding = Encoding.UTF8;
                 // The message is XML-escaped because it is placed inside an XML element.
                 rp.AsText("<error>" + System.Security.SecurityElement.Escape(ex.Message) + "</error>", "text/xml"); 
@@ -515,7 +515,7 @@ namespace MetroPlayOutServer.Server
                     // A positive duration under 10 seconds is raised to 10, while zero (also used
                     // when "duration" is absent) stays zero. For example, 3 becomes 10, 0 stays 0
                     // and 25 stays 25.
-                    Alarm.Duration = (Alarm.Duration > TimeSpan.FromSeconds(0) && Alarm.Duration < TimeSpan.FromSeconds(10)) ? TimeSpan.FromSeconds(10) : Alarm.Duration;
+                    Alarm.Duration = (Alarm.Duration > TimeSpan.Zero && Alarm.Duration < TimeSpan.FromSeconds(10)) ? TimeSpan.FromSeconds(10) : Alarm.Duration;
                 }
 
                 // This default stands unless a handler overwrites Result, so a line no handler
